@@ -110,9 +110,10 @@ namespace Installer.Installers
             }
             else
             {
-                // Entries accumulate as "site:path" joined by ';'; rerunning the installer appends
-                // a duplicate entry.
-                cfge.Value += ";" + WebSite + ":" + virtualPath;
+                // Entries accumulate as "site:path" joined by ';'; one already listed is not added
+                // again. The value is assigned either way: Mono's Save empties an unmodified file.
+                var entry = WebSite + ":" + virtualPath;
+                cfge.Value = Array.IndexOf(cfge.Value.Split(';'), entry) < 0 ? cfge.Value + ";" + entry : cfge.Value;
             }
             cnfg.Save();
             Owner.EndAction("ok");
