@@ -4,9 +4,7 @@ using CSGenericUI;
 using CSBeHereEFModel;
 using Microsoft.Web.Administration;
 using System;
-using System.CodeDom;
 using System.Configuration;
-using System.Data.Entity.Infrastructure;
 using System.IO;
 using System.Xml;
 
