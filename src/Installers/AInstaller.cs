@@ -42,11 +42,11 @@ namespace Installer.Installers
         {
             // Ready returns the first public read/write string property still null; any such
             // property aborts the install before any work.
-            var strInfo = Ready();
-            if (strInfo != null)
+            var missingProperty = Ready();
+            if (missingProperty != null)
             {
                 // The message names the installer type and the missing property.
-                throw new InstallerIsNotReadyException(GetType().Name + " isn't ready: " + strInfo);
+                throw new InstallerIsNotReadyException(GetType().Name + " isn't ready: " + missingProperty);
             }
             // Installed reflects Run's result; exceptions thrown from Run leave it unchanged.
             Installed = Run();

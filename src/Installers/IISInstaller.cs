@@ -175,15 +175,15 @@ namespace Installer.Installers
             var physicalPath = Path.Combine(PhysicalAppPath, "csbehere"); //for example: C:\inetpub\wwwroot\csbehere
             // Every run copies into a new folder with a fresh GUID suffix, so earlier copies are
             // left on disk and the link is re-pointed.
-            var hardlinkToWebDirectory = physicalPath.TrimEnd('\\') + "_" + Guid.NewGuid().ToString(); //for example C:\inetpub\wwwroot\csbehere_b1e9f596-de6b-468d-a929-da68b950f1e8
+            var realPath = physicalPath.TrimEnd('\\') + "_" + Guid.NewGuid().ToString(); //for example C:\inetpub\wwwroot\csbehere_b1e9f596-de6b-468d-a929-da68b950f1e8
             // IIS application paths need a leading slash; "app" becomes "/app", "/app" is kept.
             var normalizedVirtualPath = VirtualAppPath.StartsWith("/") ? VirtualAppPath : "/" + VirtualAppPath;
             var connectionConfigPath = Path.Combine(physicalPath, "Conns.config");
 
-            CopyFiles(hardlinkToWebDirectory);
+            CopyFiles(realPath);
             // The link at physicalPath must exist before IIS is pointed at it and before
             // Conns.config is read through it.
-            MakeHardLink(physicalPath, hardlinkToWebDirectory);
+            MakeHardLink(physicalPath, realPath);
             ConfigureIIS(physicalPath, normalizedVirtualPath);
             // Runs after the copy so the edit lands in the freshly copied config, not in the
             // installer's own files.
